@@ -147,8 +147,6 @@ namespace Core.ClientService.DataContract
     public class ClientLoginResult
     {
         public string UserName { get; set; }
-
-        public string SessionId { get; set; }
     }
 
     public class PreTranslateFileResult
