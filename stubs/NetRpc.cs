@@ -2,7 +2,7 @@
 // ClientManager's calls. Each call is one TCP connection carrying JSON and byte chunks: the method's
 // name, the default header and the arguments go out, an argument Stream is uploaded, the service's
 // progress, then its result (with its Stream's bytes) or its exception come back. ServiceHost is the
-// service side of the same wire. The publicKey and sslTargetName are not used: this replacement talks
+// service side of the same wire. The publicKey, sslTargetName and isSsl are not used: this replacement talks
 // plain TCP on this machine, and no server here could hold a certificate signed by that root.
 using System;
 using System.Collections.Generic;
@@ -21,7 +21,7 @@ namespace NetRpc.Grpc
     public static class NetRpcManager
     {
         public static ClientProxy<T> CreateClientProxy<T>(string host, int port, string publicKey, string sslTargetName,
-            bool isWrapped, int timeoutInterval, int heartbeatInterval) where T : class
+            bool isSsl, int timeoutInterval, int heartbeatInterval) where T : class
         {
             return new ClientProxy<T>(host, port, timeoutInterval, heartbeatInterval);
         }

@@ -5,39 +5,12 @@ using System.Threading.Tasks;
 
 namespace Lib.Transfer
 {
-    public class StreamPath
-    {
-        public StreamPath(Stream stream, long length, int bufferSize)
-        {
-            Stream = stream;
-            Length = length;
-            BufferSize = bufferSize;
-        }
+    public record StreamPath(Stream Stream, long Length, int BufferSize);
 
-        public Stream Stream { get; }
-
-        public long Length { get; }
-
-        public int BufferSize { get; }
-    }
-
-    public class LocalDiskPath
-    {
-        /// <param name="isAppend">Appends to the file instead of replacing it.</param>
-        /// <param name="isKeepOnError">Keeps what was written when the transfer fails or is cancelled.</param>
-        public LocalDiskPath(string path, bool isAppend, bool isKeepOnError)
-        {
-            Path = path;
-            IsAppend = isAppend;
-            IsKeepOnError = isKeepOnError;
-        }
-
-        public string Path { get; }
-
-        public bool IsAppend { get; }
-
-        public bool IsKeepOnError { get; }
-    }
+    /// <param name="Path">The file written.</param>
+    /// <param name="IsAppend">Appends to the file instead of replacing it.</param>
+    /// <param name="IsKeepOnError">Keeps what was written when the transfer fails or is cancelled.</param>
+    public record LocalDiskPath(string Path, bool IsAppend, bool IsKeepOnError);
 
     public record SourcePath(StreamPath StreamPath);
 
