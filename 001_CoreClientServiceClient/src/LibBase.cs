@@ -13,13 +13,16 @@ namespace Lib.Base
     public static class FileHelper
     {
         /// <summary>
-        /// A missing file is no failure. With throwError false a failure goes to errorLog instead.
+        /// A missing file or folder is no failure. With throwError false a failure goes to errorLog instead.
         /// </summary>
         public static Task DeleteFileAsync(string path, Action<string> errorLog = null, bool throwError = true)
         {
             try
             {
-                File.Delete(path);
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
             }
             catch (Exception e) when (!throwError)
             {
