@@ -246,8 +246,6 @@ namespace NetRpc
         /// </summary>
         public static Dictionary<string, object> Header => CurrentHeader.Value;
 
-        public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
         public static ServiceHost Start<T>(T service, int port) => new ServiceHost(typeof(T), service, port);
 
         public void Dispose() => _listener.Stop();

@@ -199,17 +199,15 @@ namespace BackEnd
         }
 
         /// <summary>
-        /// The session of the calling client; it fails once its user has logged in under another one.
+        /// Fails once the calling client's user has logged in under another session.
         /// </summary>
-        private string CheckSession()
+        private void CheckSession()
         {
             var sid = SessionId();
             if (sid != null && _sessionUsers.TryGetValue(sid, out var userName) && _currentSessions[userName] != sid)
             {
                 throw new UserLoginedOnOtherPlaceException($"{userName} has logged in on another place.");
             }
-
-            return sid;
         }
 
         private static string SessionId()
