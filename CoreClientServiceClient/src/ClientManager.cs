@@ -128,12 +128,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
 
         public static async Task<ClientLoginResult> LoginAsync(string userName, string password, LoginApp app, DomainType type = DomainType.Trans, string twoLetterISOLanguageName = null)
         {
-            var ponse = await Proxy.GetUserType(userName);
+            var response = await Proxy.GetUserType(userName);
             // The session id from GetUserType goes into the default header before LoginAsync, so
             // the login call carries the same session the user type was looked up under.
             _clientProxy.Context.DefaultHeader.CopyFrom(new Dictionary<string, object>
             {
-                ["sid"] = ponse.SessionId
+                ["sid"] = response.SessionId
             });
 
             byte[] runtime = null;
@@ -142,12 +142,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             // With both flags set, a dongle failure is swallowed and login goes on with a null
             // runtime plus the machine code. With only the dongle flag (the branch below) the same
             // failure propagates and no login is sent.
-            if (ponse.Type.HasFlag(UserEncryptionType.DongleUser) &&
-                ponse.Type.HasFlag(UserEncryptionType.DongleMachineCode))
+            if (response.Type.HasFlag(UserEncryptionType.DongleUser) &&
+                response.Type.HasFlag(UserEncryptionType.DongleMachineCode))
             {
                 try
                 {
-                    runtime = Dongle.EncryptionData(ponse.DongleUserPassword, ponse.DongleToken);
+                    runtime = Dongle.EncryptionData(response.DongleUserPassword, response.DongleToken);
                 }
                 catch
                 {
@@ -156,11 +156,11 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
 
                 var (code, mac, computerName) = HardwareHelper.GetHardwareInformation();
                 machinecode = new MachineCode {Code = code, ComputerName = computerName, Mac = mac};
-            } else if (ponse.Type.HasFlag(UserEncryptionType.DongleUser))
+            } else if (response.Type.HasFlag(UserEncryptionType.DongleUser))
             {
-                runtime = Dongle.EncryptionData(ponse.DongleUserPassword, ponse.DongleToken);
+                runtime = Dongle.EncryptionData(response.DongleUserPassword, response.DongleToken);
             }
-            else if (ponse.Type.HasFlag(UserEncryptionType.DongleMachineCode))
+            else if (response.Type.HasFlag(UserEncryptionType.DongleMachineCode))
             {
                 var (code, mac, computerName) = HardwareHelper.GetHardwareInformation();
                 machinecode = new MachineCode {Code = code, ComputerName = computerName, Mac = mac};
@@ -223,14 +223,14 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             // for writing.
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.PdfConvertAsync(pdfConvertParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                var response = await Proxy.PdfConvertAsync(pdfConvertParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
                 // The response stream is disposed right after the download, before the archive is
                 // extracted.
-                using (ponse.Stream)
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -254,12 +254,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.ToPdfAsync(toPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.ToPdfAsync(toPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -281,12 +281,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.PdfToImagePdfAsync(toPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.PdfToImagePdfAsync(toPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -309,12 +309,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.ExtractPdfPagesAsync(extractPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.ExtractPdfPagesAsync(extractPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -328,21 +328,21 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
 
         public static async Task PdfRotateAsync(Guid messageId, string srcFullPath, string tgtDir,List<PdfPageRotate> rotateList, Action<StepInfo<CS_PdfConvertStep>> cb = null, CancellationToken token = default)
         {
-            var toPdfParam = new PdfRotateParam();
-            toPdfParam.MessageId = messageId;
-            toPdfParam.FileName = Path.GetFileName(srcFullPath);
-            toPdfParam.RotateList = rotateList;
+            var pdfRotateParam = new PdfRotateParam();
+            pdfRotateParam.MessageId = messageId;
+            pdfRotateParam.FileName = Path.GetFileName(srcFullPath);
+            pdfRotateParam.RotateList = rotateList;
 
             string zipFullPath;
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.PdfRotateAsync(toPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.PdfRotateAsync(pdfRotateParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -356,21 +356,21 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
 
         public static async Task SplitPdfAsync(Guid messageId, string srcFullPath, string tgtDir, List<int> pageNumList, Action<StepInfo<CS_PdfConvertStep>> cb = null, CancellationToken token = default)
         {
-            var extractPdfParam = new SplitPdfParam();
-            extractPdfParam.MessageId = messageId;
-            extractPdfParam.FileName = Path.GetFileName(srcFullPath);
-            extractPdfParam.PageNumList = pageNumList;
+            var splitPdfParam = new SplitPdfParam();
+            splitPdfParam.MessageId = messageId;
+            splitPdfParam.FileName = Path.GetFileName(srcFullPath);
+            splitPdfParam.PageNumList = pageNumList;
 
             string zipFullPath;
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.SplitPdfAsync(extractPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.SplitPdfAsync(splitPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -411,12 +411,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             string tempDir;
             using (var stream = File.Open(zipPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.MergePdfAsync(mergePdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.MergePdfAsync(mergePdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -457,12 +457,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             string tempDir;
             using (var stream = File.Open(zipPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.MergeWordAsync(mergeWordParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.MergeWordAsync(mergeWordParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -478,21 +478,21 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
 
         public static async Task SplitWordAsync(Guid messageId, string srcFullPath, string tgtDir, List<int> pageNumList, Action<StepInfo<CS_PdfConvertStep>> cb = null, CancellationToken token = default)
         {
-            var extractPdfParam = new SplitWordParam();
-            extractPdfParam.MessageId = messageId;
-            extractPdfParam.FileName = Path.GetFileName(srcFullPath);
-            extractPdfParam.PageNumList = pageNumList;
+            var splitWordParam = new SplitWordParam();
+            splitWordParam.MessageId = messageId;
+            splitWordParam.FileName = Path.GetFileName(srcFullPath);
+            splitWordParam.PageNumList = pageNumList;
 
             string zipFullPath;
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.SplitWordAsync(extractPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.SplitWordAsync(splitWordParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -512,12 +512,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
 
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.GetWordPageCountAsync(wordPageParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                var response = await Proxy.GetWordPageCountAsync(wordPageParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
                 // Nothing is downloaded for a page count, so the end step follows the call
                 // directly.
                 cb?.Set(CS_PdfConvertStep.EndStep);
 
-                return ponse;
+                return response;
             }
         }
 
@@ -533,12 +533,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.EncryptPdfAsync(encryptPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.EncryptPdfAsync(encryptPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -562,12 +562,12 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             string tempDir;
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
-                var ponse = await Proxy.DecryptPdfAsync(decryptPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
-                using (ponse.Stream)
+                var response = await Proxy.DecryptPdfAsync(decryptPdfParam, stream, i => cb?.Invoke(i.To<CS_PdfConvertStep>()), token);
+                using (response.Stream)
                 {
                     tempDir = GetNewTempDir();
                     zipFullPath = Path.Combine(tempDir, "Download.zip");
-                    await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
+                    await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_PdfConvertStep.Download, i), token);
                 }
             }
 
@@ -606,17 +606,17 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             exportFileParam.IsSaveDebugXlsx = isSaveDebugXlsx;
             exportFileParam.TranslateMode = translateMode;
 
-            var ponse = await Proxy.TranslateFileByFileLibIdAsync(exportFileParam, i => cb?.Invoke(i.To<CS_TranslateStep>()), token);
+            var response = await Proxy.TranslateFileByFileLibIdAsync(exportFileParam, i => cb?.Invoke(i.To<CS_TranslateStep>()), token);
 
             string zipFullPath;
             string tempDir;
             string tgtFileName;
-            using (ponse.Stream)
+            using (response.Stream)
             {
-                tgtFileName = ponse.TgtFileName;
-                tempDir = GetTgtDir(ponse.TgtFileName);
+                tgtFileName = response.TgtFileName;
+                tempDir = GetTgtDir(response.TgtFileName);
                 zipFullPath = Path.Combine(tempDir, "Download.zip");
-                await DownloadAsync(ponse.Stream, zipFullPath, i => cb?.Set(CS_TranslateStep.Download, i), token);
+                await DownloadAsync(response.Stream, zipFullPath, i => cb?.Set(CS_TranslateStep.Download, i), token);
             }
 
             // The archive is extracted beside itself and then deleted, leaving only the result
@@ -659,26 +659,26 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             Action<StepInfo<CS_PreTranslateStep>> cb = null,
             CancellationToken token = default)
         {
-            var pret = new PreTranslateFileParam();
-            pret.MessageId = messageId;
-            pret.FileName = Path.GetFileName(srcFullPath);
-            pret.SrcLanguageType = srcLanguageType;
-            pret.TgtLanguageType = tgtLanguageType;
-            pret.IsBilingual = isBilingual;
-            pret.IsSrcBefore = isSrcBefore;
-            pret.IsSaveDebugXlsx = isSaveDebugXlsx;
-            pret.TranslateEngineType = engineType;
-            pret.IsDetectSrcLanguage = isDetectSrcLanguage;
-            pret.TgtFileTypeForPdfOrImage = tgtFileTypeForPdfOrImage;
-            pret.SplitPages = splitPages;
-            pret.PreviousPages = previousPages;
-            pret.TranslateMode = translateMode;
+            var preTranslateFileParam = new PreTranslateFileParam();
+            preTranslateFileParam.MessageId = messageId;
+            preTranslateFileParam.FileName = Path.GetFileName(srcFullPath);
+            preTranslateFileParam.SrcLanguageType = srcLanguageType;
+            preTranslateFileParam.TgtLanguageType = tgtLanguageType;
+            preTranslateFileParam.IsBilingual = isBilingual;
+            preTranslateFileParam.IsSrcBefore = isSrcBefore;
+            preTranslateFileParam.IsSaveDebugXlsx = isSaveDebugXlsx;
+            preTranslateFileParam.TranslateEngineType = engineType;
+            preTranslateFileParam.IsDetectSrcLanguage = isDetectSrcLanguage;
+            preTranslateFileParam.TgtFileTypeForPdfOrImage = tgtFileTypeForPdfOrImage;
+            preTranslateFileParam.SplitPages = splitPages;
+            preTranslateFileParam.PreviousPages = previousPages;
+            preTranslateFileParam.TranslateMode = translateMode;
 
             using (var stream = File.Open(srcFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // Only the part count is kept from the response. The later translate calls address
                 // parts by index under the same messageId.
-                return (await Proxy.PreTranslateFileAsync(pret, stream, i => cb?.Invoke(i.To<CS_PreTranslateStep>()), token)).SplitCount;
+                return (await Proxy.PreTranslateFileAsync(preTranslateFileParam, stream, i => cb?.Invoke(i.To<CS_PreTranslateStep>()), token)).SplitCount;
             }
         }
 
@@ -688,16 +688,16 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             param.MessageId = messageId;
             param.Index = index;
             // Unlike the public methods, cb is required here and is invoked without a null check.
-            var ponse = await Proxy.TranslateFileAsync(param, i => cb.Invoke(i.To<CS_TranslateStep>()), token);
+            var response = await Proxy.TranslateFileAsync(param, i => cb.Invoke(i.To<CS_TranslateStep>()), token);
             string zipFullPath;
             string tempDir;
             string tgtFileName;
-            using (ponse.Stream)
+            using (response.Stream)
             {
-                tgtFileName = ponse.TgtFileName;
-                tempDir = GetTgtDir(ponse.TgtFileName);
+                tgtFileName = response.TgtFileName;
+                tempDir = GetTgtDir(response.TgtFileName);
                 zipFullPath = Path.Combine(tempDir, "Download.zip");
-                await DownloadAsync(ponse.Stream, zipFullPath, i => cb.Set(CS_TranslateStep.Download, i), token);
+                await DownloadAsync(response.Stream, zipFullPath, i => cb.Set(CS_TranslateStep.Download, i), token);
             }
 
             var res = await ExtractAsync(tgtDir, zipFullPath, tempDir, tgtFileName);
@@ -713,14 +713,14 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
             param = new MergeFileParam();
             param.MessageId = messageId;
 
-            var ponse = await Proxy.MergeFileAsync(param, i => cb?.Invoke(i.To<CS_MergeFileStep>()), token);
-            var tgtPath = CombineWithinDir(tgtDir, ponse.TgtFileName);
+            var response = await Proxy.MergeFileAsync(param, i => cb?.Invoke(i.To<CS_MergeFileStep>()), token);
+            var tgtPath = CombineWithinDir(tgtDir, response.TgtFileName);
             // The merged file is written straight into tgtDir under a free name, with no zip step.
             tgtPath = tgtPath.GetNotExistFilePath();
 
-            using (ponse.Stream)
+            using (response.Stream)
             {
-                await DownloadAsync(ponse.Stream, tgtPath, i => cb.Set(CS_MergeFileStep.Download, i), token);
+                await DownloadAsync(response.Stream, tgtPath, i => cb.Set(CS_MergeFileStep.Download, i), token);
             }
 
             return tgtPath;
