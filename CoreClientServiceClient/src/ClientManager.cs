@@ -12,11 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ChatUrlClient;
 using Lib.Transfer;
-using AggregateException = System.AggregateException;
-using ArgumentException = System.ArgumentException;
-using Console = System.Console;
 using Core.Model.PdfConvert;
-using OperationCanceledException = System.OperationCanceledException;
 
 namespace Core.ClientService.Client
 {
