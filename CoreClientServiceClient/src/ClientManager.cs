@@ -705,8 +705,7 @@ D0QfeuekYZQ59b1CIeTx1qvacFx+OOqC7qFuR1y2vbZ5jBpj2Pq6iiNj
 
         private static async Task<string> MergeFileAsync(Guid messageId, string tgtDir, Action<StepInfo<CS_MergeFileStep>> cb, CancellationToken token)
         {
-            MergeFileParam param;
-            param = new MergeFileParam();
+            var param = new MergeFileParam();
             param.MessageId = messageId;
 
             var response = await Proxy.MergeFileAsync(param, i => cb?.Invoke(i.To<CS_MergeFileStep>()), token);
