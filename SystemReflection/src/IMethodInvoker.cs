@@ -4,9 +4,9 @@ namespace System.Reflection
 {
     /// <summary>
     /// 用法：
-    /// MethodInfo.Inoke => DispatchProxyAsync.Invoke
-    /// MethodInfo.InokeAsync => DispatchProxyAsync.InvokeAsync
-    /// MethodInfo.InokeAsyncT => DispatchProxyAsync.InvokeAsyncT
+    /// MethodInfo.Invoke => DispatchProxyAsync.Invoke
+    /// MethodInfo.InvokeAsync => DispatchProxyAsync.InvokeAsync
+    /// MethodInfo.InvokeAsyncT => DispatchProxyAsync.InvokeAsyncT
     /// </summary>
     public interface IMethodInvoker
     {
